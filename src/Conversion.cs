@@ -1,0 +1,532 @@
+using System;
+using System.Linq;
+using Aspose.Email.Storage.Pst;
+using Aspose.Email;
+using NReco.PdfGenerator;
+using iTextSharp.text.pdf;
+using iTextSharp.text;
+using Aspose.Email.Mapi;
+using System.IO;
+using System.Collections.Generic;
+using System.Windows.Forms;
+
+namespace RenriDor
+{
+    class Conversion
+    {
+        public static string tmpPath = Path.GetTempPath();
+        public static void PdfConversion()
+        {
+            Aspose.Email.License license = new Aspose.Email.License();
+            license.SetLicense("Aspose.Email.lic");
+            Directory.CreateDirectory(tmpPath + @"\HtmlFile");
+            tmpPath = tmpPath + @"\HtmlFile\";
+            global_var.totalMails = 0;
+            foreach (var v in global_var.pstPaths)
+            {
+                PersonalStorage p1 = PersonalStorage.FromFile(v);
+                FolderInfoCollection subFolders = p1.RootFolder.GetSubFolders();
+                MailCount(subFolders);
+                p1.Dispose();
+            }
+            global_var.countComplt = true;
+            string sourcePath = global_var.destPath;
+            foreach (var v in global_var.pstPaths)
+            {
+                string destPath = "MelbeVex PDF_" + System.DateTime.Now;
+                destPath = destPath.Replace(":", "_");
+
+                string dest = v.Substring((v.LastIndexOf("\\") + 1));
+                dest = dest.Remove(dest.LastIndexOf("."), 4);
+                Directory.CreateDirectory(sourcePath + @"\" + destPath + @"\" + dest);
+                global_var.destPath = sourcePath + @"\" + destPath + @"\" + dest;
+                global_var.currentFile = v;
+                PersonalStorage p1 = PersonalStorage.FromFile(v);
+                FolderInfoCollection subFolders = p1.RootFolder.GetSubFolders();
+                WalkAllFolders(p1, p1.RootFolder);
+            }
+            global_var.mailCount = global_var.totalMails;
+            MessageBox.Show("Conversion Done Successfully!" + Environment.NewLine + "Your Output files are saved in your selected location", "MelbeVex PST to PDF Converter", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            global_var.mailCount = 0;
+            global_var.currentFile = "";
+            global_var.pstPaths.Clear();
+        }
+        public static void WalkAllFolders(PersonalStorage pst, FolderInfo Folder)
+        {
+            string folderRootPath = null;
+            string to_str = null;
+            string htmlPath;
+            string savePath;
+            if (global_var.folderType == "All")
+            {
+                System.IO.Directory.CreateDirectory(global_var.destPath + @"\" + Folder.DisplayName);
+                folderRootPath = global_var.destPath + @"\" + Folder.DisplayName;
+                MessageInfoCollection messageInfoCollection = Folder.GetContents(true);
+                foreach (MessageInfo messageInfo in messageInfoCollection)
+                {
+                    MapiMessage msg = pst.ExtractMessage(messageInfo);
+                    string c_msg = msg.Subject.clean();
+                    MailMessage mail = new MailMessage();
+
+                    mail.IsBodyHtml = true;
+                    mail.HtmlBody = msg.BodyHtml;
+                    mail.Subject = msg.Subject;
+                    try
+                    {
+                        mail.From = msg.SenderEmailAddress;
+                        mail.To.Add(msg.DisplayTo);
+                        to_str = msg.DisplayTo.ToString();
+                    }
+                    catch
+                    {
+                        try
+                        {
+                            mail.To.Add(new MailAddress(to_str));
+                        }
+                        catch
+                        {
+                        }
+                    }
+                    mail.Date = msg.DeliveryTime;
+                    HtmlSaveOptions htmloption = SaveOptions.DefaultHtml;
+                    htmloption.HtmlFormatOptions = HtmlFormatOptions.WriteHeader;
+                    mail.Save(tmpPath + c_msg + ".html", htmloption);
+                    htmlPath = File.ReadAllText(tmpPath + c_msg + ".html");
+                    var htmlToPdf = new HtmlToPdfConverter();
+                    var pdfBytes = htmlToPdf.GeneratePdf(htmlPath);
+                    try
+                    {
+                        File.WriteAllBytes(folderRootPath + @"\" + c_msg + ".pdf", pdfBytes);
+                        savePath = folderRootPath + @"\" + c_msg;
+                        MapiAttachmentCollection mapi = pst.ExtractAttachments(messageInfo);
+                        if (mapi.Count != 0)
+                        {
+                            foreach (MapiAttachment attachment in mapi)
+                            {
+                                if (!string.IsNullOrEmpty(attachment.LongFileName))
+                                {
+                                    if (attachment.LongFileName.Contains(".msg"))
+                                    {
+                                        continue;
+                                    }
+                                    else
+                                    {
+                                        if (global_var.embedAttachment == false)
+                                        {
+                                            DirectoryInfo di = System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
+                                            attachment.Save(global_var.destPath + @"\Attachments\" + AttachmentFileName(attachment));
+                                        }
+                                        else if (global_var.embedAttachment == true)
+                                        {
+                                            if (global_var.mergedPdf == true)
+                                            {
+                                                DirectoryInfo di = System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
+                                                attachment.Save(global_var.destPath + @"\Attachments\" + AttachmentFileName(attachment));
+                                            }
+                                            else if (global_var.mergedPdf == false)
+                                            {
+                                                attachment.Save(tmpPath + AttachmentFileName(attachment));
+                                                AddAttachment(savePath, tmpPath + AttachmentFileName(attachment));
+                                                File.Delete(tmpPath + AttachmentFileName(attachment));
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    catch
+                    {
+                    }
+                    File.Delete(tmpPath + c_msg + ".html");
+                    global_var.mailCount++;
+                }
+                if (global_var.mergedPdf == true)
+                {
+                    Conversion.MergedPdf(folderRootPath, Folder.DisplayName);
+                    System.IO.Directory.Delete(folderRootPath, true);
+                    if (Directory.Exists(global_var.destPath + @"\Attachments"))
+                    {
+                        Conversion.MergedAttachment(global_var.destPath + "\\" + Folder.DisplayName, global_var.destPath + @"\" + "Attachments");
+                        if (global_var.embedAttachment == true)
+                        {
+                            System.IO.Directory.Delete(global_var.destPath + @"\Attachments", true);
+                        }
+                    }
+                }
+            }
+            else if (global_var.folderType == "ExDeleted")
+            {
+                if (Folder.DisplayName.ToUpper() != "DELETED ITEMS")
+                {
+                    System.IO.Directory.CreateDirectory(global_var.destPath + @"\" + Folder.DisplayName);
+                    folderRootPath = global_var.destPath + @"\" + Folder.DisplayName;
+                    MessageInfoCollection messageInfoCollection = Folder.GetContents(true);
+                    foreach (MessageInfo messageInfo in messageInfoCollection)
+                    {
+                        MapiMessage msg = pst.ExtractMessage(messageInfo);
+                        string c_msg = msg.Subject.clean();
+                        MailMessage mail = new MailMessage();
+
+                        mail.IsBodyHtml = true;
+                        mail.HtmlBody = msg.BodyHtml;
+                        mail.Subject = msg.Subject;
+                        try
+                        {
+                            mail.From = msg.SenderEmailAddress;
+                            mail.To.Add(msg.DisplayTo);
+                            to_str = msg.DisplayTo.ToString();
+                        }
+                        catch
+                        {
+                            try
+                            {
+                                mail.To.Add(new MailAddress(to_str));
+                            }
+                            catch
+                            {
+                            }
+                        }
+                        mail.Date = msg.DeliveryTime;
+                        HtmlSaveOptions htmloption = SaveOptions.DefaultHtml;
+                        htmloption.HtmlFormatOptions = HtmlFormatOptions.WriteHeader;
+                        mail.Save(tmpPath + c_msg + ".html", htmloption);
+                        htmlPath = File.ReadAllText(tmpPath + c_msg + ".html");
+                        var htmlToPdf = new HtmlToPdfConverter();
+                        var pdfBytes = htmlToPdf.GeneratePdf(htmlPath);
+                        try
+                        {
+                            File.WriteAllBytes(folderRootPath + @"\" + c_msg + ".pdf", pdfBytes);
+                            savePath = folderRootPath + @"\" + c_msg;
+                            MapiAttachmentCollection mapi = pst.ExtractAttachments(messageInfo);
+                            if (mapi.Count != 0)
+                            {
+                                foreach (MapiAttachment attachment in mapi)
+                                {
+                                    if (!string.IsNullOrEmpty(attachment.LongFileName))
+                                    {
+                                        if (attachment.LongFileName.Contains(".msg"))
+                                        {
+                                            continue;
+                                        }
+                                        else
+                                        {
+                                            if (global_var.embedAttachment == false)
+                                            {
+                                                DirectoryInfo di = System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
+                                                attachment.Save(global_var.destPath + @"\Attachments\" + AttachmentFileName(attachment));
+                                            }
+                                            else if (global_var.embedAttachment == true)
+                                            {
+                                                if (global_var.mergedPdf == true)
+                                                {
+                                                    DirectoryInfo di = System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
+                                                    attachment.Save(global_var.destPath + @"\Attachments\" + AttachmentFileName(attachment));
+                                                }
+                                                else if (global_var.mergedPdf == false)
+                                                {
+                                                    attachment.Save(tmpPath + AttachmentFileName(attachment));
+                                                    AddAttachment(savePath, tmpPath + AttachmentFileName(attachment));
+                                                    File.Delete(tmpPath + AttachmentFileName(attachment));
+                                                }
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                        catch
+                        {
+                        }
+                        File.Delete(tmpPath + c_msg + ".html");
+                        global_var.mailCount++;
+                    }
+                    if (global_var.mergedPdf == true)
+                    {
+                        Conversion.MergedPdf(folderRootPath, Folder.DisplayName);
+                        System.IO.Directory.Delete(folderRootPath, true);
+                        if (Directory.Exists(global_var.destPath + @"\Attachments"))
+                        {
+                            Conversion.MergedAttachment(global_var.destPath + "\\" + Folder.DisplayName, global_var.destPath + @"\" + "Attachments");
+                            if (global_var.embedAttachment == true)
+                            {
+                                System.IO.Directory.Delete(global_var.destPath + @"\Attachments", true);
+                            }
+                        }
+                    }
+                }
+            }
+            else if (global_var.folderType == "Deleted")
+            {
+                if (Folder.DisplayName.ToUpper() == "DELETED ITEMS")
+                {
+                    System.IO.Directory.CreateDirectory(global_var.destPath + @"\" + Folder.DisplayName);
+                    folderRootPath = global_var.destPath + @"\" + Folder.DisplayName;
+                    MessageInfoCollection messageInfoCollection = Folder.GetContents(true);
+                    foreach (MessageInfo messageInfo in messageInfoCollection)
+                    {
+                        MapiMessage msg = pst.ExtractMessage(messageInfo);
+                        string c_msg = msg.Subject.clean();
+                        MailMessage mail = new MailMessage();
+
+                        mail.IsBodyHtml = true;
+                        mail.HtmlBody = msg.BodyHtml;
+                        mail.Subject = msg.Subject;
+                        try
+                        {
+                            mail.From = msg.SenderEmailAddress;
+                            mail.To.Add(msg.DisplayTo);
+                            to_str = msg.DisplayTo.ToString();
+                        }
+                        catch
+                        {
+                            try
+                            {
+                                mail.To.Add(new MailAddress(to_str));
+                            }
+                            catch
+                            {
+                            }
+                        }
+                        mail.Date = msg.DeliveryTime;
+                        HtmlSaveOptions htmloption = SaveOptions.DefaultHtml;
+                        htmloption.HtmlFormatOptions = HtmlFormatOptions.WriteHeader;
+                        mail.Save(tmpPath + c_msg + ".html", htmloption);
+                        htmlPath = File.ReadAllText(tmpPath + c_msg + ".html");
+                        var htmlToPdf = new HtmlToPdfConverter();
+                        var pdfBytes = htmlToPdf.GeneratePdf(htmlPath);
+                        try
+                        {
+                            File.WriteAllBytes(folderRootPath + @"\" + c_msg + ".pdf", pdfBytes);
+                            savePath = folderRootPath + @"\" + c_msg;
+                            MapiAttachmentCollection mapi = pst.ExtractAttachments(messageInfo);
+                            if (mapi.Count != 0)
+                            {
+                                foreach (MapiAttachment attachment in mapi)
+                                {
+                                    if (!string.IsNullOrEmpty(attachment.LongFileName))
+                                    {
+                                        if (attachment.LongFileName.Contains(".msg"))
+                                        {
+                                            continue;
+                                        }
+                                        else
+                                        {
+                                            if (global_var.embedAttachment == false)
+                                            {
+                                                DirectoryInfo di = System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
+                                                attachment.Save(global_var.destPath + @"\Attachments\" + AttachmentFileName(attachment));
+                                            }
+                                            else if (global_var.embedAttachment == true)
+                                            {
+                                                if (global_var.mergedPdf == true)
+                                                {
+                                                    DirectoryInfo di = System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
+                                                    attachment.Save(global_var.destPath + @"\Attachments\" + AttachmentFileName(attachment));
+                                                }
+                                                else if (global_var.mergedPdf == false)
+                                                {
+                                                    attachment.Save(tmpPath + AttachmentFileName(attachment));
+                                                    AddAttachment(savePath, tmpPath + AttachmentFileName(attachment));
+                                                    File.Delete(tmpPath + AttachmentFileName(attachment));
+                                                }
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                        catch
+                        {
+                        }
+                        File.Delete(tmpPath + c_msg + ".html");
+                        global_var.mailCount++;
+                    }
+                    if (global_var.mergedPdf == true)
+                    {
+                        Conversion.MergedPdf(folderRootPath, Folder.DisplayName);
+                        System.IO.Directory.Delete(folderRootPath, true);
+                        if (Directory.Exists(global_var.destPath + @"\Attachments"))
+                        {
+                            Conversion.MergedAttachment(global_var.destPath + "\\" + Folder.DisplayName, global_var.destPath + @"\" + "Attachments");
+                            if (global_var.embedAttachment == true)
+                            {
+                                System.IO.Directory.Delete(global_var.destPath + @"\Attachments", true);
+                            }
+                        }
+                    }
+                }
+            }
+            FolderInfoCollection childFolderCollection = Folder.GetSubFolders(FolderKind.Any);
+            foreach (FolderInfo childFolder in childFolderCollection)
+            {
+                WalkAllFolders(pst, childFolder);
+            }
+        }
+        public static void MergedPdf(string getPath, string f_name)
+        {
+            var childFiles = Directory.GetFiles(getPath, "*.pdf").OrderByDescending(d => new FileInfo(d).CreationTime);
+            if (childFiles.Count() == 0) return;
+            iTextSharp.text.Document document = new iTextSharp.text.Document();
+            PdfCopy pdf = new PdfCopy(document, new FileStream(global_var.destPath + @"\" + f_name + ".pdf", FileMode.Create));
+            if (pdf == null)
+            {
+                return;
+            }
+            try
+            {
+                document.Open();
+                foreach (string filePath in childFiles)
+                {
+                    PdfReader reader = new PdfReader(filePath);
+                    reader.ConsolidateNamedDestinations();
+                    for (int i = 1; i <= reader.NumberOfPages; i++)
+                    {
+                        PdfImportedPage page = pdf.GetImportedPage(reader, i);
+                        pdf.AddPage(page);
+                    }
+                    reader.Close();
+                }
+                pdf.Close();
+                document.Close();
+            }
+            catch (Exception ex)
+            {
+            }
+        }
+        public static void AddAttachment(string savePath, string file_name)
+        {
+
+            if (File.Exists(tmpPath + @"attachment.pdf")) File.Delete(tmpPath + @"attachment.pdf");
+            File.Copy(savePath + ".pdf", tmpPath + @"attachment.pdf");
+            PdfReader reader = new PdfReader(tmpPath + @"attachment.pdf");
+
+            iTextSharp.text.Document document = new iTextSharp.text.Document();
+            MemoryStream ms = new MemoryStream();
+            PdfWriter writer = PdfWriter.GetInstance(document, ms);
+            document.Open();
+            document.AddDocListener(writer);
+
+
+            for (var i = 1; i <= reader.NumberOfPages; i++)
+            {
+                document.SetPageSize(reader.GetPageSize(i));
+                document.NewPage();
+                PdfContentByte cb = writer.DirectContent;
+                if (i == 1)
+                {
+                    BaseFont bf = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252,
+                    BaseFont.NOT_EMBEDDED);
+                    cb.SetFontAndSize(bf, 9);
+                    cb.BeginText();
+                    var text = "This pdf contains attachments - visit attachment tab!";
+                    cb.ShowTextAligned(PdfContentByte.ALIGN_CENTER, text, 135f, 761f, 0);
+                    cb.EndText();
+                }
+                PdfImportedPage import = writer.GetImportedPage(reader, i);
+                var rotation = reader.GetPageRotation(i);
+                if (rotation == 90 || rotation == 270)
+                    cb.AddTemplate(import, 0, -1f, 1f, 0, 0, reader.GetPageSizeWithRotation(i).Height);
+                else
+                    cb.AddTemplate(import, 1f, 0, 0, 1f, 0, 0);
+
+            }
+            PdfFileSpecification fs = PdfFileSpecification.FileEmbedded(writer, file_name, file_name, null);
+            writer.AddFileAttachment(fs);
+            
+            document.Close();
+            reader.Dispose();
+            File.WriteAllBytes(savePath + ".pdf", ms.ToArray());
+            ms.Close();
+            File.Delete(file_name);
+        }
+
+        public static void MergedAttachment(string savePath, string filePath)
+        {
+            if (File.Exists(tmpPath + @"attachment.pdf")) File.Delete(tmpPath + @"attachment.pdf");
+            File.Copy(savePath + ".pdf", tmpPath + @"attachment.pdf");
+            PdfReader reader = new PdfReader(tmpPath + @"attachment.pdf");
+
+            iTextSharp.text.Document document = new iTextSharp.text.Document();
+            MemoryStream ms = new MemoryStream();
+            PdfWriter writer = PdfWriter.GetInstance(document, ms);
+            document.Open();
+            document.AddDocListener(writer);
+
+            string[] getFiles = Directory.GetFiles(filePath);
+            foreach (var file in getFiles)
+            {
+                PdfFileSpecification fs = PdfFileSpecification.FileEmbedded(writer, file, file, null);
+                writer.AddFileAttachment(fs);
+            }
+
+            for (var i = 1; i <= reader.NumberOfPages; i++)
+            {
+                document.SetPageSize(reader.GetPageSize(i));
+                document.NewPage();
+
+                PdfContentByte cb = writer.DirectContent;
+                PdfImportedPage import = writer.GetImportedPage(reader, i);
+                var rotation = reader.GetPageRotation(i);
+                if (rotation == 90 || rotation == 270)
+                    cb.AddTemplate(import, 0, -1f, 1f, 0, 0, reader.GetPageSizeWithRotation(i).Height);
+                else
+                    cb.AddTemplate(import, 1f, 0, 0, 1f, 0, 0);
+
+            }
+            document.Close();
+            reader.Dispose();
+            File.WriteAllBytes(savePath + ".pdf", ms.ToArray());
+            ms.Close();
+        }
+        private static string AttachmentFileName(MapiAttachment attachment)
+        {
+            return Path.GetFileName(attachment.LongFileName.Replace(":", ""));
+        }
+        public static void MailCount(Aspose.Email.Storage.Pst.FolderInfoCollection folderInfoCollection)
+        {
+            foreach (FolderInfo folderInfo in folderInfoCollection)
+            {
+                if (global_var.folderType == "All")
+                {
+                    global_var.totalMails = global_var.totalMails + folderInfo.EnumerateMapiMessages().Count();
+                }
+                else if (global_var.folderType == "ExDeleted")
+                {
+                    if (folderInfo.DisplayName != "Deleted Items")
+                    {
+                        global_var.totalMails = global_var.totalMails + folderInfo.EnumerateMapiMessages().Count();
+                    }
+                }
+                else
+                {
+                    if (folderInfo.DisplayName == "Deleted Items")
+                    {
+                        global_var.totalMails = global_var.totalMails + folderInfo.EnumerateMapiMessages().Count();
+                    }
+                }
+                if (folderInfo.HasSubFolders)
+                {
+                    FolderInfoCollection fld2 = folderInfo.GetSubFolders(FolderKind.Any);
+                    MailCount(fld2);
+                }
+            }
+        }
+    }
+    public static class StringExtention
+    {
+        public static string clean(this string s)
+        {
+            var sb = new System.Text.StringBuilder();
+
+            foreach (char c in s)
+            {
+                if ((c >= '0' && c <= '9') || (c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || c == '.' || c == '_' || c == ' ' || c == '-')
+                {
+                    sb.Append(c);
+                }
+            }
+            return sb.ToString().ToLower();
+        }
+    }
+}
