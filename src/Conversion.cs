@@ -368,7 +368,8 @@ namespace RenriDor
             var childFiles = Directory.GetFiles(getPath, "*.pdf").OrderByDescending(d => new FileInfo(d).CreationTime);
             if (childFiles.Count() == 0) return;
             iTextSharp.text.Document document = new iTextSharp.text.Document();
-            PdfCopy pdf = new PdfCopy(document, new FileStream(global_var.destPath + @"\" + f_name + ".pdf", FileMode.Create));
+            FileStream output = new FileStream(global_var.destPath + @"\" + f_name + ".pdf", FileMode.Create);
+            PdfCopy pdf = new PdfCopy(document, output);
             if (pdf == null)
             {
                 return;
@@ -389,6 +390,7 @@ namespace RenriDor
                 }
                 pdf.Close();
                 document.Close();
+                output.Close();
             }
             catch (Exception ex)
             {
@@ -443,6 +445,7 @@ namespace RenriDor
 
         public static void MergedAttachment(string savePath, string filePath)
         {
+            if (!File.Exists(savePath + ".pdf")) return;
             if (File.Exists(tmpPath + @"attachment.pdf")) File.Delete(tmpPath + @"attachment.pdf");
             File.Copy(savePath + ".pdf", tmpPath + @"attachment.pdf");
             PdfReader reader = new PdfReader(tmpPath + @"attachment.pdf");
