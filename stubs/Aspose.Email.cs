@@ -51,7 +51,6 @@ namespace Aspose.Email
     [Flags]
     public enum HtmlFormatOptions
     {
-        None = 0,
         WriteHeader = 1
     }
 
