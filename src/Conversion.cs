@@ -22,6 +22,7 @@ namespace RenriDor
             Directory.CreateDirectory(tmpPath + @"\HtmlFile");
             tmpPath = tmpPath + @"\HtmlFile\";
             global_var.totalMails = 0;
+            global_var.failedMails = 0;
             foreach (var v in global_var.pstPaths)
             {
                 PersonalStorage p1 = PersonalStorage.FromFile(v);
@@ -44,9 +45,13 @@ namespace RenriDor
                 PersonalStorage p1 = PersonalStorage.FromFile(v);
                 FolderInfoCollection subFolders = p1.RootFolder.GetSubFolders();
                 WalkAllFolders(p1, p1.RootFolder);
+                p1.Dispose();
             }
             global_var.mailCount = global_var.totalMails;
-            MessageBox.Show("Conversion Done Successfully!" + Environment.NewLine + "Your Output files are saved in your selected location", "MelbeVex PST to PDF Converter", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            if (global_var.failedMails > 0)
+                MessageBox.Show("Conversion Done, but " + global_var.failedMails + " mail(s) or their attachments could not be saved!" + Environment.NewLine + "Your other Output files are saved in your selected location", "MelbeVex PST to PDF Converter", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            else
+                MessageBox.Show("Conversion Done Successfully!" + Environment.NewLine + "Your Output files are saved in your selected location", "MelbeVex PST to PDF Converter", MessageBoxButtons.OK, MessageBoxIcon.Information);
             global_var.mailCount = 0;
             global_var.currentFile = "";
             global_var.pstPaths.Clear();
@@ -66,16 +71,17 @@ namespace RenriDor
                 {
                     MapiMessage msg = pst.ExtractMessage(messageInfo);
                     string c_msg = msg.Subject.clean();
+                    for (int n = 2; File.Exists(folderRootPath + @"\" + c_msg + ".pdf"); n++) c_msg = msg.Subject.clean() + " (" + n + ")";
                     MailMessage mail = new MailMessage();
 
                     mail.IsBodyHtml = true;
                     mail.HtmlBody = msg.BodyHtml;
                     mail.Subject = msg.Subject;
+                    to_str = msg.DisplayTo;
                     try
                     {
                         mail.From = msg.SenderEmailAddress;
                         mail.To.Add(msg.DisplayTo);
-                        to_str = msg.DisplayTo.ToString();
                     }
                     catch
                     {
@@ -137,6 +143,7 @@ namespace RenriDor
                     }
                     catch
                     {
+                        global_var.failedMails++;
                     }
                     File.Delete(tmpPath + c_msg + ".html");
                     global_var.mailCount++;
@@ -147,9 +154,9 @@ namespace RenriDor
                     System.IO.Directory.Delete(folderRootPath, true);
                     if (Directory.Exists(global_var.destPath + @"\Attachments"))
                     {
-                        Conversion.MergedAttachment(global_var.destPath + "\\" + Folder.DisplayName, global_var.destPath + @"\" + "Attachments");
                         if (global_var.embedAttachment == true)
                         {
+                            Conversion.MergedAttachment(global_var.destPath + "\\" + Folder.DisplayName, global_var.destPath + @"\" + "Attachments");
                             System.IO.Directory.Delete(global_var.destPath + @"\Attachments", true);
                         }
                     }
@@ -166,16 +173,17 @@ namespace RenriDor
                     {
                         MapiMessage msg = pst.ExtractMessage(messageInfo);
                         string c_msg = msg.Subject.clean();
+                        for (int n = 2; File.Exists(folderRootPath + @"\" + c_msg + ".pdf"); n++) c_msg = msg.Subject.clean() + " (" + n + ")";
                         MailMessage mail = new MailMessage();
 
                         mail.IsBodyHtml = true;
                         mail.HtmlBody = msg.BodyHtml;
                         mail.Subject = msg.Subject;
+                        to_str = msg.DisplayTo;
                         try
                         {
                             mail.From = msg.SenderEmailAddress;
                             mail.To.Add(msg.DisplayTo);
-                            to_str = msg.DisplayTo.ToString();
                         }
                         catch
                         {
@@ -237,6 +245,7 @@ namespace RenriDor
                         }
                         catch
                         {
+                            global_var.failedMails++;
                         }
                         File.Delete(tmpPath + c_msg + ".html");
                         global_var.mailCount++;
@@ -247,9 +256,9 @@ namespace RenriDor
                         System.IO.Directory.Delete(folderRootPath, true);
                         if (Directory.Exists(global_var.destPath + @"\Attachments"))
                         {
-                            Conversion.MergedAttachment(global_var.destPath + "\\" + Folder.DisplayName, global_var.destPath + @"\" + "Attachments");
                             if (global_var.embedAttachment == true)
                             {
+                                Conversion.MergedAttachment(global_var.destPath + "\\" + Folder.DisplayName, global_var.destPath + @"\" + "Attachments");
                                 System.IO.Directory.Delete(global_var.destPath + @"\Attachments", true);
                             }
                         }
@@ -267,16 +276,17 @@ namespace RenriDor
                     {
                         MapiMessage msg = pst.ExtractMessage(messageInfo);
                         string c_msg = msg.Subject.clean();
+                        for (int n = 2; File.Exists(folderRootPath + @"\" + c_msg + ".pdf"); n++) c_msg = msg.Subject.clean() + " (" + n + ")";
                         MailMessage mail = new MailMessage();
 
                         mail.IsBodyHtml = true;
                         mail.HtmlBody = msg.BodyHtml;
                         mail.Subject = msg.Subject;
+                        to_str = msg.DisplayTo;
                         try
                         {
                             mail.From = msg.SenderEmailAddress;
                             mail.To.Add(msg.DisplayTo);
-                            to_str = msg.DisplayTo.ToString();
                         }
                         catch
                         {
@@ -338,6 +348,7 @@ namespace RenriDor
                         }
                         catch
                         {
+                            global_var.failedMails++;
                         }
                         File.Delete(tmpPath + c_msg + ".html");
                         global_var.mailCount++;
@@ -348,9 +359,9 @@ namespace RenriDor
                         System.IO.Directory.Delete(folderRootPath, true);
                         if (Directory.Exists(global_var.destPath + @"\Attachments"))
                         {
-                            Conversion.MergedAttachment(global_var.destPath + "\\" + Folder.DisplayName, global_var.destPath + @"\" + "Attachments");
                             if (global_var.embedAttachment == true)
                             {
+                                Conversion.MergedAttachment(global_var.destPath + "\\" + Folder.DisplayName, global_var.destPath + @"\" + "Attachments");
                                 System.IO.Directory.Delete(global_var.destPath + @"\Attachments", true);
                             }
                         }
@@ -374,12 +385,13 @@ namespace RenriDor
             {
                 return;
             }
+            PdfReader reader = null;
             try
             {
                 document.Open();
                 foreach (string filePath in childFiles)
                 {
-                    PdfReader reader = new PdfReader(filePath);
+                    reader = new PdfReader(filePath);
                     reader.ConsolidateNamedDestinations();
                     for (int i = 1; i <= reader.NumberOfPages; i++)
                     {
@@ -394,6 +406,9 @@ namespace RenriDor
             }
             catch (Exception ex)
             {
+                if (reader != null) reader.Close();
+                output.Close();
+                throw;
             }
         }
         public static void AddAttachment(string savePath, string file_name)
@@ -484,7 +499,10 @@ namespace RenriDor
         }
         private static string AttachmentFileName(MapiAttachment attachment)
         {
-            return Path.GetFileName(attachment.LongFileName.Replace(":", ""));
+            string file = Path.GetFileName(attachment.LongFileName.Replace(":", ""));
+            string name = file;
+            for (int n = 2; File.Exists(global_var.destPath + @"\Attachments\" + name); n++) name = Path.GetFileNameWithoutExtension(file) + " (" + n + ")" + Path.GetExtension(file);
+            return name;
         }
         public static void MailCount(Aspose.Email.Storage.Pst.FolderInfoCollection folderInfoCollection)
         {
@@ -496,14 +514,14 @@ namespace RenriDor
                 }
                 else if (global_var.folderType == "ExDeleted")
                 {
-                    if (folderInfo.DisplayName != "Deleted Items")
+                    if (folderInfo.DisplayName.ToUpper() != "DELETED ITEMS")
                     {
                         global_var.totalMails = global_var.totalMails + folderInfo.EnumerateMapiMessages().Count();
                     }
                 }
                 else
                 {
-                    if (folderInfo.DisplayName == "Deleted Items")
+                    if (folderInfo.DisplayName.ToUpper() == "DELETED ITEMS")
                     {
                         global_var.totalMails = global_var.totalMails + folderInfo.EnumerateMapiMessages().Count();
                     }

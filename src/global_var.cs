@@ -13,5 +13,6 @@ namespace RenriDor
         public static bool countComplt;
         public static int totalMails;
         public static int mailCount;
+        public static int failedMails;
     }
 }

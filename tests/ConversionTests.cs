@@ -28,6 +28,7 @@ namespace RenriDor
             global_var.mergedPdf = mergedPdf;
             global_var.totalMails = 0;
             global_var.mailCount = 0;
+            global_var.failedMails = 0;
             return dest;
         }
 
@@ -38,9 +39,15 @@ namespace RenriDor
             PersonalStorage counted = PersonalStorage.FromFile(Sample);
             Conversion.MailCount(counted.RootFolder.GetSubFolders());
             counted.Dispose();
+            Walk();
+            return dest;
+        }
+
+        private static void Walk()
+        {
             PersonalStorage pst = PersonalStorage.FromFile(Sample);
             Conversion.WalkAllFolders(pst, pst.RootFolder);
-            return dest;
+            pst.Dispose();
         }
 
         private static int Pages(string pdf)
@@ -93,8 +100,8 @@ namespace RenriDor
         }
 
         [Theory]
-        [InlineData("All", 4)]
-        [InlineData("ExDeleted", 3)]
+        [InlineData("All", 5)]
+        [InlineData("ExDeleted", 4)]
         [InlineData("Deleted", 1)]
         public void MailCount_CountsTheChosenFolders(string folderType, int total)
         {
@@ -108,16 +115,20 @@ namespace RenriDor
         {
             string dest = Convert("All", false, false);
 
-            Assert.Equal(new[] { "lunch on friday.pdf", "quarterly report.pdf" }, Pdfs(Path.Combine(dest, "Inbox")));
+            Assert.Equal(new[] { "lunch on friday.pdf", "quarterly report (2).pdf", "quarterly report.pdf" }, Pdfs(Path.Combine(dest, "Inbox")));
             Assert.Equal(new[] { "plan phase 2.pdf" }, Pdfs(Path.Combine(dest, "Projects")));
             Assert.Empty(Pdfs(Path.Combine(dest, "Sent Items")));
             Assert.Equal(new[] { "old newsletter.pdf" }, Pdfs(Path.Combine(dest, "Deleted Items")));
-            Assert.Equal(4, global_var.mailCount);
+            Assert.Equal(5, global_var.mailCount);
             string report = Path.Combine(dest, "Inbox", "quarterly report.pdf");
             Assert.Equal(1, Pages(report));
             string text = Text(report);
             foreach (string part in new[] { "From: anna@example.com", "To: bob@example.com", "Subject: Quarterly report", "Date:", "Numbers attached." })
                 Assert.Contains(part, text);
+            // The same subject again, to names alone: the recipients of the mail before are not taken.
+            string again = Text(Path.Combine(dest, "Inbox", "quarterly report (2).pdf"));
+            Assert.Contains("From: carl@example.com", again);
+            Assert.DoesNotContain("bob@example.com", again);
         }
 
         [Fact]
@@ -125,8 +136,8 @@ namespace RenriDor
         {
             string exDeleted = Convert("ExDeleted", false, false);
             Assert.False(Directory.Exists(Path.Combine(exDeleted, "Deleted Items")));
-            Assert.Equal(2, Pdfs(Path.Combine(exDeleted, "Inbox")).Length);
-            Assert.Equal(3, global_var.mailCount);
+            Assert.Equal(3, Pdfs(Path.Combine(exDeleted, "Inbox")).Length);
+            Assert.Equal(4, global_var.mailCount);
 
             string deleted = Convert("Deleted", false, false);
             Assert.Equal(new[] { "Deleted Items" }, Directory.GetDirectories(deleted).Select(Path.GetFileName));
@@ -139,9 +150,18 @@ namespace RenriDor
             string dest = Convert("All", false, false);
 
             string attachments = Path.Combine(dest, "Attachments");
-            Assert.Equal(new[] { "plan.csv", "report.txt" }, Directory.GetFiles(attachments).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new[] { "plan.csv", "report (2).txt", "report.txt" }, Directory.GetFiles(attachments).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Equal("Hello report", File.ReadAllText(Path.Combine(attachments, "report.txt")));
+            Assert.Equal("Hello again", File.ReadAllText(Path.Combine(attachments, "report (2).txt")));
             Assert.Empty(EmbeddedFiles(Path.Combine(dest, "Inbox", "quarterly report.pdf")));
+            Assert.Equal(0, global_var.failedMails);
+
+            // Attachments that cannot be saved: the mails are still converted, and counted as failed.
+            string blocked = Reset("All", false, false);
+            File.WriteAllText(Path.Combine(blocked, "Attachments"), "");
+            Walk();
+            Assert.Equal(5, Directory.GetFiles(blocked, "*.pdf", SearchOption.AllDirectories).Length);
+            Assert.Equal(3, global_var.failedMails);
         }
 
         [Fact]
@@ -165,12 +185,24 @@ namespace RenriDor
             string dest = Convert("All", embedAttachment, true);
 
             Assert.Equal(new[] { "Deleted Items.pdf", "Inbox.pdf", "Projects.pdf" }, Pdfs(dest));
-            Assert.Equal(2, Pages(Path.Combine(dest, "Inbox.pdf")));
+            Assert.Equal(3, Pages(Path.Combine(dest, "Inbox.pdf")));
             Assert.Equal(1, Pages(Path.Combine(dest, "Projects.pdf")));
             Assert.Equal(1, Pages(Path.Combine(dest, "Deleted Items.pdf")));
-            Assert.Equal(new[] { "Hello report" }, EmbeddedFiles(Path.Combine(dest, "Inbox.pdf")));
-            Assert.Contains("step,owner\n1,anna\n", EmbeddedFiles(Path.Combine(dest, "Projects.pdf")));
+            Assert.Equal(new[] { "Hello again", "Hello report" }.Where(a => embedAttachment), EmbeddedFiles(Path.Combine(dest, "Inbox.pdf")).OrderBy(n => n));
+            Assert.Equal(new[] { "step,owner\n1,anna\n" }.Where(a => embedAttachment), EmbeddedFiles(Path.Combine(dest, "Projects.pdf")));
             Assert.Equal(new[] { "Attachments" }.Where(a => !embedAttachment), Directory.GetDirectories(dest).Select(Path.GetFileName));
+        }
+
+        [Fact]
+        public void MergedPdf_FailsOnAnUnreadablePdf_AndReleasesItsOutput()
+        {
+            string dest = Reset("All", false, true);
+            string folder = Path.Combine(dest, "Inbox");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "broken.pdf"), "not a pdf");
+
+            Assert.ThrowsAny<Exception>(() => Conversion.MergedPdf(folder, "Inbox"));
+            new FileStream(Path.Combine(dest, "Inbox.pdf"), FileMode.Open).Dispose();
         }
     }
 }
