@@ -70,8 +70,7 @@ namespace RenriDor
                 foreach (MessageInfo messageInfo in messageInfoCollection)
                 {
                     MapiMessage msg = pst.ExtractMessage(messageInfo);
-                    string c_msg = msg.Subject.clean();
-                    for (int n = 2; File.Exists(folderRootPath + @"\" + c_msg + ".pdf"); n++) c_msg = msg.Subject.clean() + " (" + n + ")";
+                    string c_msg = FreeName(folderRootPath + @"\", msg.Subject.clean(), ".pdf");
                     MailMessage mail = new MailMessage();
 
                     mail.IsBodyHtml = true;
@@ -172,8 +171,7 @@ namespace RenriDor
                     foreach (MessageInfo messageInfo in messageInfoCollection)
                     {
                         MapiMessage msg = pst.ExtractMessage(messageInfo);
-                        string c_msg = msg.Subject.clean();
-                        for (int n = 2; File.Exists(folderRootPath + @"\" + c_msg + ".pdf"); n++) c_msg = msg.Subject.clean() + " (" + n + ")";
+                        string c_msg = FreeName(folderRootPath + @"\", msg.Subject.clean(), ".pdf");
                         MailMessage mail = new MailMessage();
 
                         mail.IsBodyHtml = true;
@@ -275,8 +273,7 @@ namespace RenriDor
                     foreach (MessageInfo messageInfo in messageInfoCollection)
                     {
                         MapiMessage msg = pst.ExtractMessage(messageInfo);
-                        string c_msg = msg.Subject.clean();
-                        for (int n = 2; File.Exists(folderRootPath + @"\" + c_msg + ".pdf"); n++) c_msg = msg.Subject.clean() + " (" + n + ")";
+                        string c_msg = FreeName(folderRootPath + @"\", msg.Subject.clean(), ".pdf");
                         MailMessage mail = new MailMessage();
 
                         mail.IsBodyHtml = true;
@@ -402,13 +399,15 @@ namespace RenriDor
                 }
                 pdf.Close();
                 document.Close();
-                output.Close();
             }
             catch (Exception ex)
             {
                 if (reader != null) reader.Close();
-                output.Close();
                 throw;
+            }
+            finally
+            {
+                output.Close();
             }
         }
         public static void AddAttachment(string savePath, string file_name)
@@ -500,9 +499,14 @@ namespace RenriDor
         private static string AttachmentFileName(MapiAttachment attachment)
         {
             string file = Path.GetFileName(attachment.LongFileName.Replace(":", ""));
-            string name = file;
-            for (int n = 2; File.Exists(global_var.destPath + @"\Attachments\" + name); n++) name = Path.GetFileNameWithoutExtension(file) + " (" + n + ")" + Path.GetExtension(file);
-            return name;
+            return FreeName(global_var.destPath + @"\Attachments\", Path.GetFileNameWithoutExtension(file), Path.GetExtension(file)) + Path.GetExtension(file);
+        }
+        // name, or "name (2)", "name (3)"...: the first that is no file in folder with that extension.
+        private static string FreeName(string folder, string name, string extension)
+        {
+            string free = name;
+            for (int n = 2; File.Exists(folder + free + extension); n++) free = name + " (" + n + ")";
+            return free;
         }
         public static void MailCount(Aspose.Email.Storage.Pst.FolderInfoCollection folderInfoCollection)
         {
