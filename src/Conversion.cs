@@ -43,7 +43,6 @@ namespace RenriDor
                 global_var.destPath = sourcePath + @"\" + destPath + @"\" + dest;
                 global_var.currentFile = v;
                 PersonalStorage p1 = PersonalStorage.FromFile(v);
-                FolderInfoCollection subFolders = p1.RootFolder.GetSubFolders();
                 WalkAllFolders(p1, p1.RootFolder);
                 p1.Dispose();
             }
@@ -118,14 +117,14 @@ namespace RenriDor
                                     {
                                         if (global_var.embedAttachment == false)
                                         {
-                                            DirectoryInfo di = System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
+                                            System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
                                             attachment.Save(global_var.destPath + @"\Attachments\" + AttachmentFileName(attachment));
                                         }
                                         else if (global_var.embedAttachment == true)
                                         {
                                             if (global_var.mergedPdf == true)
                                             {
-                                                DirectoryInfo di = System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
+                                                System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
                                                 attachment.Save(global_var.destPath + @"\Attachments\" + AttachmentFileName(attachment));
                                             }
                                             else if (global_var.mergedPdf == false)
@@ -219,14 +218,14 @@ namespace RenriDor
                                         {
                                             if (global_var.embedAttachment == false)
                                             {
-                                                DirectoryInfo di = System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
+                                                System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
                                                 attachment.Save(global_var.destPath + @"\Attachments\" + AttachmentFileName(attachment));
                                             }
                                             else if (global_var.embedAttachment == true)
                                             {
                                                 if (global_var.mergedPdf == true)
                                                 {
-                                                    DirectoryInfo di = System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
+                                                    System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
                                                     attachment.Save(global_var.destPath + @"\Attachments\" + AttachmentFileName(attachment));
                                                 }
                                                 else if (global_var.mergedPdf == false)
@@ -321,14 +320,14 @@ namespace RenriDor
                                         {
                                             if (global_var.embedAttachment == false)
                                             {
-                                                DirectoryInfo di = System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
+                                                System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
                                                 attachment.Save(global_var.destPath + @"\Attachments\" + AttachmentFileName(attachment));
                                             }
                                             else if (global_var.embedAttachment == true)
                                             {
                                                 if (global_var.mergedPdf == true)
                                                 {
-                                                    DirectoryInfo di = System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
+                                                    System.IO.Directory.CreateDirectory(global_var.destPath + @"\Attachments");
                                                     attachment.Save(global_var.destPath + @"\Attachments\" + AttachmentFileName(attachment));
                                                 }
                                                 else if (global_var.mergedPdf == false)
@@ -400,7 +399,7 @@ namespace RenriDor
                 pdf.Close();
                 document.Close();
             }
-            catch (Exception ex)
+            catch
             {
                 if (reader != null) reader.Close();
                 throw;
