@@ -58,7 +58,6 @@ namespace RenriDor
         public static void WalkAllFolders(PersonalStorage pst, FolderInfo Folder)
         {
             string folderRootPath = null;
-            string to_str = null;
             string htmlPath;
             string savePath;
             if (global_var.folderType == "All")
@@ -75,7 +74,6 @@ namespace RenriDor
                     mail.IsBodyHtml = true;
                     mail.HtmlBody = msg.BodyHtml;
                     mail.Subject = msg.Subject;
-                    to_str = msg.DisplayTo;
                     try
                     {
                         mail.From = msg.SenderEmailAddress;
@@ -85,7 +83,7 @@ namespace RenriDor
                     {
                         try
                         {
-                            mail.To.Add(new MailAddress(to_str));
+                            mail.To.Add(new MailAddress(msg.DisplayTo));
                         }
                         catch
                         {
@@ -176,7 +174,6 @@ namespace RenriDor
                         mail.IsBodyHtml = true;
                         mail.HtmlBody = msg.BodyHtml;
                         mail.Subject = msg.Subject;
-                        to_str = msg.DisplayTo;
                         try
                         {
                             mail.From = msg.SenderEmailAddress;
@@ -186,7 +183,7 @@ namespace RenriDor
                         {
                             try
                             {
-                                mail.To.Add(new MailAddress(to_str));
+                                mail.To.Add(new MailAddress(msg.DisplayTo));
                             }
                             catch
                             {
@@ -278,7 +275,6 @@ namespace RenriDor
                         mail.IsBodyHtml = true;
                         mail.HtmlBody = msg.BodyHtml;
                         mail.Subject = msg.Subject;
-                        to_str = msg.DisplayTo;
                         try
                         {
                             mail.From = msg.SenderEmailAddress;
@@ -288,7 +284,7 @@ namespace RenriDor
                         {
                             try
                             {
-                                mail.To.Add(new MailAddress(to_str));
+                                mail.To.Add(new MailAddress(msg.DisplayTo));
                             }
                             catch
                             {
