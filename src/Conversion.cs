@@ -58,7 +58,7 @@ namespace RenriDor
         public static void WalkAllFolders(PersonalStorage pst, FolderInfo Folder)
         {
             string folderRootPath = null;
-            string htmlPath;
+            string html;
             string savePath;
             if (global_var.folderType == "All")
             {
@@ -93,9 +93,9 @@ namespace RenriDor
                     HtmlSaveOptions htmloption = SaveOptions.DefaultHtml;
                     htmloption.HtmlFormatOptions = HtmlFormatOptions.WriteHeader;
                     mail.Save(tmpPath + c_msg + ".html", htmloption);
-                    htmlPath = File.ReadAllText(tmpPath + c_msg + ".html");
+                    html = File.ReadAllText(tmpPath + c_msg + ".html");
                     var htmlToPdf = new HtmlToPdfConverter();
-                    var pdfBytes = htmlToPdf.GeneratePdf(htmlPath);
+                    var pdfBytes = htmlToPdf.GeneratePdf(html);
                     try
                     {
                         File.WriteAllBytes(folderRootPath + @"\" + c_msg + ".pdf", pdfBytes);
@@ -193,9 +193,9 @@ namespace RenriDor
                         HtmlSaveOptions htmloption = SaveOptions.DefaultHtml;
                         htmloption.HtmlFormatOptions = HtmlFormatOptions.WriteHeader;
                         mail.Save(tmpPath + c_msg + ".html", htmloption);
-                        htmlPath = File.ReadAllText(tmpPath + c_msg + ".html");
+                        html = File.ReadAllText(tmpPath + c_msg + ".html");
                         var htmlToPdf = new HtmlToPdfConverter();
-                        var pdfBytes = htmlToPdf.GeneratePdf(htmlPath);
+                        var pdfBytes = htmlToPdf.GeneratePdf(html);
                         try
                         {
                             File.WriteAllBytes(folderRootPath + @"\" + c_msg + ".pdf", pdfBytes);
@@ -294,9 +294,9 @@ namespace RenriDor
                         HtmlSaveOptions htmloption = SaveOptions.DefaultHtml;
                         htmloption.HtmlFormatOptions = HtmlFormatOptions.WriteHeader;
                         mail.Save(tmpPath + c_msg + ".html", htmloption);
-                        htmlPath = File.ReadAllText(tmpPath + c_msg + ".html");
+                        html = File.ReadAllText(tmpPath + c_msg + ".html");
                         var htmlToPdf = new HtmlToPdfConverter();
-                        var pdfBytes = htmlToPdf.GeneratePdf(htmlPath);
+                        var pdfBytes = htmlToPdf.GeneratePdf(html);
                         try
                         {
                             File.WriteAllBytes(folderRootPath + @"\" + c_msg + ".pdf", pdfBytes);
