@@ -23,28 +23,28 @@ namespace RenriDor
             tmpPath = tmpPath + @"\HtmlFile\";
             global_var.totalMails = 0;
             global_var.failedMails = 0;
-            foreach (var v in global_var.pstPaths)
+            foreach (var pstPath in global_var.pstPaths)
             {
-                PersonalStorage p1 = PersonalStorage.FromFile(v);
-                FolderInfoCollection subFolders = p1.RootFolder.GetSubFolders();
+                PersonalStorage pst = PersonalStorage.FromFile(pstPath);
+                FolderInfoCollection subFolders = pst.RootFolder.GetSubFolders();
                 MailCount(subFolders);
-                p1.Dispose();
+                pst.Dispose();
             }
             global_var.countComplt = true;
             string sourcePath = global_var.destPath;
-            foreach (var v in global_var.pstPaths)
+            foreach (var pstPath in global_var.pstPaths)
             {
                 string destPath = "MelbeVex PDF_" + System.DateTime.Now;
                 destPath = destPath.Replace(":", "_");
 
-                string dest = v.Substring((v.LastIndexOf("\\") + 1));
+                string dest = pstPath.Substring((pstPath.LastIndexOf("\\") + 1));
                 dest = dest.Remove(dest.LastIndexOf("."), 4);
                 Directory.CreateDirectory(sourcePath + @"\" + destPath + @"\" + dest);
                 global_var.destPath = sourcePath + @"\" + destPath + @"\" + dest;
-                global_var.currentFile = v;
-                PersonalStorage p1 = PersonalStorage.FromFile(v);
-                WalkAllFolders(p1, p1.RootFolder);
-                p1.Dispose();
+                global_var.currentFile = pstPath;
+                PersonalStorage pst = PersonalStorage.FromFile(pstPath);
+                WalkAllFolders(pst, pst.RootFolder);
+                pst.Dispose();
             }
             global_var.mailCount = global_var.totalMails;
             if (global_var.failedMails > 0)
