@@ -527,8 +527,8 @@ namespace RenriDor
                 }
                 if (folderInfo.HasSubFolders)
                 {
-                    FolderInfoCollection fld2 = folderInfo.GetSubFolders(FolderKind.Any);
-                    MailCount(fld2);
+                    FolderInfoCollection subFolders = folderInfo.GetSubFolders(FolderKind.Any);
+                    MailCount(subFolders);
                 }
             }
         }
