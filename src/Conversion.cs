@@ -366,12 +366,12 @@ namespace RenriDor
                 WalkAllFolders(pst, childFolder);
             }
         }
-        public static void MergedPdf(string getPath, string f_name)
+        public static void MergedPdf(string folderPath, string folderName)
         {
-            var childFiles = Directory.GetFiles(getPath, "*.pdf").OrderByDescending(d => new FileInfo(d).CreationTime);
+            var childFiles = Directory.GetFiles(folderPath, "*.pdf").OrderByDescending(d => new FileInfo(d).CreationTime);
             if (childFiles.Count() == 0) return;
             iTextSharp.text.Document document = new iTextSharp.text.Document();
-            FileStream output = new FileStream(global_var.destPath + @"\" + f_name + ".pdf", FileMode.Create);
+            FileStream output = new FileStream(global_var.destPath + @"\" + folderName + ".pdf", FileMode.Create);
             PdfCopy pdf = new PdfCopy(document, output);
             if (pdf == null)
             {
