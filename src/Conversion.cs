@@ -452,7 +452,7 @@ namespace RenriDor
             File.Delete(file_name);
         }
 
-        public static void MergedAttachment(string savePath, string filePath)
+        public static void MergedAttachment(string savePath, string attachmentsPath)
         {
             if (!File.Exists(savePath + ".pdf")) return;
             if (File.Exists(tmpPath + @"attachment.pdf")) File.Delete(tmpPath + @"attachment.pdf");
@@ -465,8 +465,8 @@ namespace RenriDor
             document.Open();
             document.AddDocListener(writer);
 
-            string[] getFiles = Directory.GetFiles(filePath);
-            foreach (var file in getFiles)
+            string[] attachmentFiles = Directory.GetFiles(attachmentsPath);
+            foreach (var file in attachmentFiles)
             {
                 PdfFileSpecification fs = PdfFileSpecification.FileEmbedded(writer, file, file, null);
                 writer.AddFileAttachment(fs);
