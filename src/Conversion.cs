@@ -31,7 +31,7 @@ namespace RenriDor
                 pst.Dispose();
             }
             global_var.countComplt = true;
-            string sourcePath = global_var.destPath;
+            string selectedPath = global_var.destPath;
             foreach (var pstPath in global_var.pstPaths)
             {
                 string destPath = "MelbeVex PDF_" + System.DateTime.Now;
@@ -39,8 +39,8 @@ namespace RenriDor
 
                 string dest = pstPath.Substring((pstPath.LastIndexOf("\\") + 1));
                 dest = dest.Remove(dest.LastIndexOf("."), 4);
-                Directory.CreateDirectory(sourcePath + @"\" + destPath + @"\" + dest);
-                global_var.destPath = sourcePath + @"\" + destPath + @"\" + dest;
+                Directory.CreateDirectory(selectedPath + @"\" + destPath + @"\" + dest);
+                global_var.destPath = selectedPath + @"\" + destPath + @"\" + dest;
                 global_var.currentFile = pstPath;
                 PersonalStorage pst = PersonalStorage.FromFile(pstPath);
                 WalkAllFolders(pst, pst.RootFolder);
