@@ -454,7 +454,6 @@ namespace RenriDor
 
         public static void MergedAttachment(string savePath, string attachmentsPath)
         {
-            if (!File.Exists(savePath + ".pdf")) return;
             if (File.Exists(tmpPath + @"attachment.pdf")) File.Delete(tmpPath + @"attachment.pdf");
             File.Copy(savePath + ".pdf", tmpPath + @"attachment.pdf");
             PdfReader reader = new PdfReader(tmpPath + @"attachment.pdf");
